@@ -69,8 +69,8 @@ internal static class UpdateService
         {
             resp.EnsureSuccessStatusCode();
             var total = resp.Content.Headers.ContentLength ?? info.Size;
-            await using var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            await using var dst = File.Create(tmp);
+            using var src = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
+            using var dst = File.Create(tmp);
             var buf = new byte[81920];
             long done = 0;
             int lastPct = -1;
