@@ -22,10 +22,13 @@ namespace StreamRelay;
 /// </summary>
 internal static class UpdateService
 {
-    /// <summary>Where the manifest lives.</summary>
-    public const string ManifestUrl = "https://updates.example/relay/update.json";
+    /// <summary>The update server; the environment variable STREAMRELAY_UPDATE_BASE replaces it.
+    /// Declared before ManifestUrl, whose initialiser reads it.</summary>
+    public static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("STREAMRELAY_UPDATE_BASE") ?? "https://updates.example/";
 
-    public const string BaseUrl = "https://updates.example/";
+    /// <summary>Where the manifest lives.</summary>
+    public static readonly string ManifestUrl = BaseUrl + "relay/update.json";
 
     // %1 = pid of the running instance, %2 = its exe path
     private const string BatScript = "@echo off\ntitle StreamRelay Updater\nrem %1 = pid of the running instance, %2 = its exe path\nif \"%~2\"==\"\" exit /b 2\nrem wait for the running instance to exit\n:wait\n\"%SystemRoot%\\System32\\tasklist.exe\" /FI \"PID eq %1\" /NH 2>nul | \"%SystemRoot%\\System32\\findstr.exe\" /C:\"%1\" >nul\nif errorlevel 1 goto gone\n\"%SystemRoot%\\System32\\ping.exe\" -n 2 127.0.0.1 >nul\ngoto wait\n:gone\ncopy /y \"%~dp0new.exe\" \"%~2\" >\"%~dp0apply.log\" 2>&1\nif errorlevel 1 (\n  echo COPY FAILED >>\"%~dp0apply.log\"\n  exit /b 1\n)\ndel /q \"%~dp0new.exe\" 2>nul\nstart \"\" \"%~2\"\nexit /b 0";
