@@ -1,6 +1,6 @@
 /*
  * net48 has no generated ApplicationConfiguration; this does what the generated one does for this
- * program: visual styles on, GDI+ text rendering by default.
+ * program: visual styles on, compatible text rendering off.
  */
 using System.Windows.Forms;
 

@@ -8,7 +8,7 @@ namespace StreamRelay.Tests;
 public class RelayWatchdogTests
 {
     [Fact]
-    public void StartRunsTheRelayAndTheWatchdogRestartsAKilledOne()
+    public void StartRunsTheRelayTheWatchdogRestartsItAndDisposeEndsIt()
     {
         var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -31,6 +31,11 @@ public class RelayWatchdogTests
             // Neither the second Start nor the watchdog's rewrites an unchanged config.
             Assert.Single(log, l => l.Contains("已写入 mediamtx.yml"));
         }
+
+        // Dispose, as 退出 calls it, ends the child.
+        var child = Process.GetProcessById(Pids(log)[1]);
+        relay.Dispose();
+        Assert.True(child.WaitForExit(5000));
     }
 
     private static int[] Pids(List<string> log)
