@@ -97,6 +97,7 @@ internal sealed class RelayServer : IDisposable
         lock (_lock)
         {
             try { _proc?.Kill(true); } catch { }
+            _proc?.Dispose();
             _proc = null;
         }
         Healthy = false;
@@ -126,6 +127,7 @@ internal sealed class RelayServer : IDisposable
                 var why = !procAlive ? "进程已退出" : "进程在但 API 不响应（僵死）";
                 Raise($"✗ 中转异常（{why}）第 {_failStreak} 次，准备重启");
                 try { _proc?.Kill(true); } catch { }
+                _proc?.Dispose();
                 _proc = null;
                 KillStray();
                 // On the third straight failure it waits 12 seconds and resets the count, so the
@@ -164,6 +166,7 @@ internal sealed class RelayServer : IDisposable
         foreach (var p in Process.GetProcessesByName("mediamtx"))
         {
             try { p.Kill(true); } catch { }
+            p.Dispose();
         }
         // Pauses 300 ms after the kills before callers go on to relaunch or rebind the port.
         Thread.Sleep(300);
