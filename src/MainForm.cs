@@ -14,7 +14,7 @@ internal sealed class MainForm : Form
 {
     private readonly RelayServer _relay = new(AppDomain.CurrentDomain.BaseDirectory);
     private readonly NotifyIcon _tray = new();
-    private readonly TextBox _no = new() { Width = 90 };
+    private readonly TextBox _streamNo = new() { Width = 90 };
     private readonly TextBox _url = new() { Width = 330, ReadOnly = true };
     private readonly Button _update = new() { Text = "检查更新", AutoSize = true };
     private readonly Label _status = new() { Dock = DockStyle.Top, Height = 24, TextAlign = ContentAlignment.MiddleLeft };
@@ -33,7 +33,7 @@ internal sealed class MainForm : Form
 
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, Padding = new Padding(4) };
         top.Controls.Add(new Label { Text = "直播号", AutoSize = true, Margin = new Padding(3, 8, 3, 0) });
-        top.Controls.Add(_no);
+        top.Controls.Add(_streamNo);
         top.Controls.Add(new Label { Text = "OBS 媒体源地址", AutoSize = true, Margin = new Padding(12, 8, 3, 0) });
         top.Controls.Add(_url);
         top.Controls.Add(_update);
@@ -45,7 +45,7 @@ internal sealed class MainForm : Form
         Controls.Add(_status);
         Controls.Add(top);
 
-        _no.TextChanged += (_, _) => _url.Text = _relay.RtmpUrlFor(_no.Text.Trim());
+        _streamNo.TextChanged += (_, _) => _url.Text = _relay.RtmpUrlFor(_streamNo.Text.Trim());
         _update.Click += async (_, _) => await CheckUpdateAsync();
         _relay.Log += line => BeginInvoke(new Action(() => _log.AppendText(line + Environment.NewLine)));
         _poll.Tick += async (_, _) => await PollAsync();
